@@ -1,0 +1,3 @@
+namespace Ellerio.Lite.App;
+
+public partial class App : System.Windows.Application;
