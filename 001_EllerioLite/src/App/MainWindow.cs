@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     private SoundPlayer? _sound;
     private string _page = "GameBoost";
     private Game _game = GameCatalog.All[0];
-    private Preset _preset = Preset.Standard;
+    private Preset _preset = Preset.Medium;
     private ComboBox? _languageSelector;
     private Button? _selectedGameButton;
 
@@ -546,17 +546,17 @@ public partial class MainWindow : Window
         }
         finally { _busy = false; }
         // Analytics records a boost only when the Graphics step fully or partly succeeded.
-        if (!revert && results.Any(step => step.Key == "Graphics" && step.Status is StepStatus.Success or StepStatus.Partial)) Track("boost");
+        if (!revert && results.Any(step => step.Key == "Graphics" && step.Status is StepStatus.Changed or StepStatus.Conflict)) Track("boost");
         ShowResults(results, game, preset, install, revert);
     }
 
     /// <summary>
-    /// A boost counts as working if any step succeeded, or if Graphics ended as Partial; the other
-    /// partial steps alone are not enough.
+    /// A boost counts as working if any step changed something, or if Graphics ended as Conflict; a
+    /// conflict in another step alone is not enough.
     /// </summary>
     private static bool BoostWorked(IReadOnlyList<BoostStep> results) =>
-        results.Any(step => step.Status == StepStatus.Success ||
-            (step.Key == "Graphics" && step.Status == StepStatus.Partial));
+        results.Any(step => step.Status == StepStatus.Changed ||
+            (step.Key == "Graphics" && step.Status == StepStatus.Conflict));
 
     private SpaceScene ShowFlight(Game game, double? previewTime = null)
     {
@@ -576,9 +576,9 @@ public partial class MainWindow : Window
     {
         OpenOverlay();
         var stack = new StackPanel { Width = 480 };
-        // Failed, restart-needed and security-blocked steps all need attention; a successful boost
+        // Failed and manual steps both need attention; a successful boost
         // with any of them is reported as partial.
-        var hasAttention = results.Any(step => step.Status is StepStatus.Failed or StepStatus.RestartNeeded or StepStatus.SecurityBlocked);
+        var hasAttention = results.Any(step => step.Status is StepStatus.Failed or StepStatus.Manual);
         var success = BoostWorked(results);
         var title = revert ? hasAttention ? "RevertPartial" : "Reverted" :
             !success ? "BoostFailed" : hasAttention ? "BoostPartial" : "BoostComplete";
@@ -594,7 +594,7 @@ public partial class MainWindow : Window
             var row = new DockPanel();
             var extra = step.Count > 0 ? $" ({step.Count})" : "";
             var status = Label(T(step.Status.ToString()) + extra, 12, step.Status is StepStatus.Failed
-                or StepStatus.RestartNeeded or StepStatus.SecurityBlocked ? Warning : Online, true);
+                or StepStatus.Manual ? Warning : Online, true);
             status.Margin = new Thickness(7, 0, 0, 0);
             DockPanel.SetDock(status, Dock.Right);
             row.Children.Add(status);
@@ -609,9 +609,9 @@ public partial class MainWindow : Window
         {
             actions.Children.Add(StyledAction(WithIcon(T("Launch"), "external", null, 13), () => Launch(game, install), "PrimaryButton", T("Launch")));
         }
-        // A security-blocked Game Mode step adds a direct link to the Windows Game Mode settings
+        // A manual Game Mode step adds a direct link to the Windows Game Mode settings
         // page.
-        if (results.Any(step => step.Key == "GameMode" && step.Status == StepStatus.SecurityBlocked))
+        if (results.Any(step => step.Key == "GameMode" && step.Status == StepStatus.Manual))
         {
             actions.Children.Add(Action(T("OpenGameMode"), () => Open(new("ms-settings:gaming-gamemode"))));
         }

@@ -1,4 +1,4 @@
 namespace Ellerio.Lite.Games;
 
 /// <summary>One installed game found on this machine, however it got there.</summary>
-internal sealed record InstalledGame(string Name, string Source, string InstallDir, string? Executable, string? Id);
+internal sealed record InstalledGame(string Name, string Source, string InstallDir, string? Executable = null, string? Id = null);
