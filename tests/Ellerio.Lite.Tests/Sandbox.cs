@@ -10,7 +10,7 @@ namespace Ellerio.Lite.Tests;
 /// </summary>
 public sealed class Sandbox : IDisposable
 {
-    private static readonly string[] Variables = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "ELLERIO_REGISTRY"];
+    private static readonly string[] Variables = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "ELLERIO_REGISTRY", "ELLERIO_AUTH_URL"];
     private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
     public string Root { get; } = Directory.CreateTempSubdirectory("ellerio-").FullName;

@@ -38,7 +38,7 @@ sealed class LiteAccount : IDisposable
   // Any single row with status "active" grants access; an empty array yields false.
   LiteAccess access=new(true,false,d.RootElement.EnumerateArray().Any(item=>item.GetProperty("status").GetString()=="active"));
   return Remember(u.Id,access);
-  }catch(Exception ex)when(ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or KeyNotFoundException){return new(true,true,_last.Authorized);}finally{_gate.Release();}
+  }catch(Exception ex)when(ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or KeyNotFoundException){return new(true,true,_last.OwnsFull);}finally{_gate.Release();}
  }
  /// <summary>
  /// Second attempt for a failed check: the server must still report the same user id and the local
