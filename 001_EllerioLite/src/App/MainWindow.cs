@@ -208,6 +208,67 @@ public partial class MainWindow : Window
         if (_access.Allowed && !_busy && !_visualDialog && _page == "GameBoost") Render();
     }
 
+    private async Task CheckUpdates(bool silent = false)
+    {
+        // A silent check, the one after sign-in, speaks only when there is a release to offer.
+        if (!UpdateService.Configured)
+        {
+            if (!silent) ShowDialog("UpdatesUnavailable", "UpdatesUnavailableBody");
+            return;
+        }
+        try
+        {
+            var release = await UpdateService.CheckAsync();
+            if (release is null)
+            {
+                if (!silent) ShowDialog("UpToDate", "UpToDateBody", extra: UpdateService.CurrentVersion);
+                return;
+            }
+            ShowDialog("UpdateAvailable", "UpdateAvailableBody", "InstallUpdate", () => _ = InstallUpdate(release), "Later", extra: release.Version);
+        }
+        catch (Exception ex) when (LocalError(ex) || ex is HttpRequestException or TaskCanceledException)
+        {
+            if (!silent) ShowDialog("UpdateError", "UpdateErrorBody");
+        }
+    }
+
+    private async Task InstallUpdate(Release release)
+    {
+        // The window refuses to close while _updating is set, and closes itself once the installer
+        // has started.
+        _updating = true;
+        try
+        {
+            await UpdateService.InstallAsync(release);
+            _updating = false;
+            Close();
+        }
+        catch (Exception ex) when (LocalError(ex) || ex is HttpRequestException or TaskCanceledException)
+        {
+            _updating = false;
+            ShowDialog("UpdateError", "UpdateErrorBody");
+        }
+    }
+
+    private static async Task LoadAvatar(Uri address, Image avatar)
+    {
+        // Any failure leaves the brand mark in place.
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.StreamSource = new MemoryStream(await http.GetByteArrayAsync(address));
+            bitmap.EndInit();
+            bitmap.Freeze();
+            avatar.Source = bitmap;
+        }
+        catch (Exception ex) when (LocalError(ex) || ex is HttpRequestException or TaskCanceledException or NotSupportedException)
+        {
+        }
+    }
+
     private async Task Rescan()
     {
         // The saved paths are copied before work moves off the UI thread, so a folder change made
