@@ -30,6 +30,8 @@ internal static class ProtectedData
         return plain;
     }
 
+    // Compiled only off Windows, where UnixCreateMode is supported.
+#pragma warning disable CA1416
     private static byte[] Key()
     {
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ellerio", "dpapi.key");
@@ -41,4 +43,5 @@ internal static class ProtectedData
             file.Write(key);
         return key;
     }
+#pragma warning restore CA1416
 }

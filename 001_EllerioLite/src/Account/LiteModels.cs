@@ -21,7 +21,7 @@ public static class LiteConfig
     public static Uri AuthUrl => new(Environment.GetEnvironmentVariable("ELLERIO_AUTH_URL") ?? "https://auth.vendor.example/");
 
     /// <summary>The service's public (anon) key (ELLERIO_AUTH_KEY), sent as the apikey header.</summary>
-    public static string AnonKey => Environment.GetEnvironmentVariable("ELLERIO_AUTH_KEY") ?? "ellerio-lite-anon";
+    public static string AnonKey => Environment.GetEnvironmentVariable("ELLERIO_AUTH_KEY") ?? "";
 }
 
 /// <summary>The offline copy of an account check, of which only its removal is used.</summary>
