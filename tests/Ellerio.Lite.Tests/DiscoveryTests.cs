@@ -28,6 +28,23 @@ public class DiscoveryTests
     }
 
     [Fact]
+    public void SteamListsEveryInstalledGameButRedistributables()
+    {
+        using var box = new Sandbox();
+        foreach (var (id, name) in new[] { ("730", "Counter-Strike 2"), ("440", "Team Fortress 2"), ("1493710", "Proton Experimental") })
+            box.File($"Steam/steamapps/appmanifest_{id}.acf", $"\"AppState\" {{ \"appid\" \"{id}\" \"name\" \"{name}\" \"installdir\" \"{name}\" }}");
+        // SteamPath has its slashes turned into backslashes, so a relative path with no separator stands in for it.
+        box.Registry(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", "Steam");
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = box.Root;
+        try
+        {
+            Assert.Equal(["440", "730"], LauncherLibrary.Steam().Select(game => game.Id).Order());
+        }
+        finally { Environment.CurrentDirectory = cwd; }
+    }
+
+    [Fact]
     public void ValidateAcceptsAFolderWithTheGameAndRefusesARelativePath()
     {
         using var box = new Sandbox();

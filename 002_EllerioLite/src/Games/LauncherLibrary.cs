@@ -37,11 +37,8 @@ internal static class LauncherLibrary
         {
             var apps = Path.Combine(library, "steamapps");
             if (!Directory.Exists(apps)) continue;
-            // Only these app ids are looked for; each library is checked for their manifests and
-            // the rest of the folder is never read.
-            foreach (var acf in new[] { "730", "271590", "3240220", "4262460" }
-                                   .Select(id => Path.Combine(apps, $"appmanifest_{id}.acf"))
-                                   .Where(File.Exists))
+            // Every app manifest in each library is read; the rest of the folder is not.
+            foreach (var acf in Directory.EnumerateFiles(apps, "appmanifest_*.acf"))
             {
                 var state = Vdf.Parse(File.ReadAllText(acf)).Node("AppState");
                 var dir = state?.Get("installdir");
