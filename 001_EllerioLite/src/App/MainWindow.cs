@@ -560,8 +560,7 @@ public partial class MainWindow : Window
         {
             // Access is checked again right before any change to the game; a lapsed session stops
             // here and goes back to login.
-            var access = await _account.CheckAsync();
-            _access = access;
+            _access = await _account.CheckAsync();
             if (!_access.Allowed)
             {
                 _loginMessage = "AccountUnavailable";
@@ -773,7 +772,7 @@ public partial class MainWindow : Window
         head.Children.Add(actions);
         head.Children.Add(TitleText(_game.Name, 35, TicketInk));
         detail.Children.Add(head);
-        detail.Children.Add(WithIcon(T(installedGame ? "Installed" : "Undetected"), installedGame ? "check" : "folder", installedGame ? Paint("#91E5C5") : TicketInk, 12));
+        detail.Children.Add(WithIcon(T(installedGame ? "Installed" : "Undetected"), installedGame ? "check" : "folder", installedGame ? Online : TicketInk, 12));
         detail.Children.Add(Label(T("Preset"), 12, TicketInk, true, 9, 4));
         var segments = new UniformGrid { Columns = 3, Margin = new Thickness(3) };
         var description = Label(T(_preset + "Body"), 12, TicketInk, false, 5, 8);

@@ -46,7 +46,7 @@ public static class Discovery
         var result = new Dictionary<string, Installation>();
         foreach (var game in GameCatalog.All)
         {
-            var steamId = game.Id switch { "cs2" => "730", "gta5-legacy" => "271590", "gta5-enhanced" => "3240220", "robrun" => "4262460", _ => null };
+            var steamId = game.Id switch { "cs2" => "730", "gta5-legacy" => "271590", "gta5-enhanced" => "3240220", "robrun" => GameCatalog.RobRunSteamId, _ => null };
             IEnumerable<InstalledGame> hints = steam.Where(item => item.Id == steamId && steamId != null);
             // GTA V hints combine Steam, Epic entries whose name starts with the title, and every
             // Rockstar registry entry; Validate later rejects folders lacking this edition's
@@ -94,14 +94,14 @@ public static class Discovery
             // 76561197960265729. The unchecked cast keeps a negative registry int as its unsigned
             // bit pattern.
             var steamId = (76561197960265728UL + unchecked((uint)user)).ToString(CultureInfo.InvariantCulture);
-            var specific = Path.Combine(directory, $"settings_steam_4262460_{steamId}.dat");
+            var specific = Path.Combine(directory, $"settings_steam_{GameCatalog.RobRunSteamId}_{steamId}.dat");
             return File.Exists(specific) ? specific : null;
         }
         // With no active Steam user, a file is returned only when exactly one numeric-suffixed
         // settings file exists; Take(2) is enough to tell one from several, and ambiguity yields
         // null.
-        var files = Directory.EnumerateFiles(directory, "settings_steam_4262460_*.dat")
-            .Where(file => ulong.TryParse(Path.GetFileNameWithoutExtension(file).AsSpan("settings_steam_4262460_".Length), out _))
+        var files = Directory.EnumerateFiles(directory, $"settings_steam_{GameCatalog.RobRunSteamId}_*.dat")
+            .Where(file => ulong.TryParse(Path.GetFileNameWithoutExtension(file).AsSpan($"settings_steam_{GameCatalog.RobRunSteamId}_".Length), out _))
             .Take(2).ToArray();
         return files.Length == 1 ? files[0] : null;
     }
@@ -171,7 +171,7 @@ public static class Discovery
         // Re-validates the folder first, so an install removed since discovery never produces a
         // launch command.
         if (Validate(game, install.Folder) == null) return null;
-        if (game.Id == "robrun") return SteamRoot == null ? null : new($"steam://rungameid/4262460") { UseShellExecute = true };
+        if (game.Id == "robrun") return SteamRoot == null ? null : new($"steam://rungameid/{GameCatalog.RobRunSteamId}") { UseShellExecute = true };
         // Steam URIs are built only for these known app ids, so the launcher id placed in the URI
         // is one of a fixed set.
         if (install.Source == "Steam" && install.LauncherId is "730" or "271590" or "3240220") return new($"steam://rungameid/{install.LauncherId}") { UseShellExecute = true };
