@@ -129,10 +129,10 @@ internal sealed class SpaceScene : FrameworkElement
         foreach (var star in Stars)
         {
             // Deeper layers fall faster, giving parallax.
-            double piping = star.Layer switch { 0 => 10, 1 => 33, _ => 67 };
+            double fallSpeed = star.Layer switch { 0 => 10, 1 => 33, _ => 67 };
             // The modulo wraps stars back across the design area; layer 0 never drifts sideways.
             double x = (star.X + air * star.Layer * 1.7) % WidthUnits;
-            double y = (star.Y + elapsed * piping + exit * (36 + star.Layer * 32)) % HeightUnits;
+            double y = (star.Y + elapsed * fallSpeed + exit * (36 + star.Layer * 32)) % HeightUnits;
             double opacity = (.59 + Math.Sin(elapsed * .93 + star.X) * .22) * (.56 + .18 * star.Layer);
 
             dc.PushOpacity(opacity);
@@ -224,10 +224,10 @@ internal sealed class SpaceScene : FrameworkElement
         for (int i = 0; i < 32; i++)
         {
             // The golden-ratio step spreads the 32 puffs' phases evenly over their 0–1 life cycle.
-            double base_ = i * .61803398875;
+            double phase = i * .61803398875;
             // Life loops from 0 to 1; a puff is fully opaque at birth and vanishes at the end of
             // its life.
-            double life = (elapsed * (1.35 + (i % 4) * .07) + base_) % 1.0;
+            double life = (elapsed * (1.35 + (i % 4) * .07) + phase) % 1.0;
             double lateral = Math.Sin(i * 3.43 + elapsed * 1.6);
             double drop = 55 + life * (98 + 85 * exit);
             double streamLean = lean * .16 * life;
