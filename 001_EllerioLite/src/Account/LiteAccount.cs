@@ -1,4 +1,3 @@
-using Ellerio.Lite.Account;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;

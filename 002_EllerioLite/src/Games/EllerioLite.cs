@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Ellerio.Lite.Games;
 
@@ -11,51 +14,51 @@ public static class ConfigFormats
     public static string? ReadJsonValue(string text, string key)
     {
         // Encoded to UTF-8 because Utf8JsonReader works on bytes.
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-        (int start, int count, System.Text.Json.JsonValueKind kind)? found = FindJsonValue(bytes, key);
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        (int start, int count, JsonValueKind kind)? found = FindJsonValue(bytes, key);
 
         return found is { } value
-            ? System.Text.Encoding.UTF8.GetString(bytes.AsSpan(value.start, value.count))
+            ? Encoding.UTF8.GetString(bytes.AsSpan(value.start, value.count))
             : null;
     }
 
     public static string WriteJsonValue(string text, string key, string value)
     {
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-        (int start, int count, System.Text.Json.JsonValueKind oldKind)? found = FindJsonValue(bytes, key);
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        (int start, int count, JsonValueKind oldKind)? found = FindJsonValue(bytes, key);
         if (!found.HasValue)
         {
             throw Missing(key);
         }
 
-        (int start, int count, System.Text.Json.JsonValueKind kind) oldValue = found.Value;
-        using System.Text.Json.JsonDocument check = System.Text.Json.JsonDocument.Parse(value);
+        (int start, int count, JsonValueKind kind) oldValue = found.Value;
+        using JsonDocument check = JsonDocument.Parse(value);
         // Parsing the new value rejects malformed JSON; a value switching between true and false
         // passes, while a number replacing a string throws.
         if (check.RootElement.ValueKind != oldValue.kind
-            && !(oldValue.kind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False
-                && check.RootElement.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False))
+            && !(oldValue.kind is JsonValueKind.True or JsonValueKind.False
+                && check.RootElement.ValueKind is JsonValueKind.True or JsonValueKind.False))
         {
-            throw new System.FormatException($"Unexpected JSON setting type for {key}.");
+            throw new FormatException($"Unexpected JSON setting type for {key}.");
         }
 
         // The bytes around the old value are kept verbatim, so whitespace, ordering and other
         // properties stay exactly as the game wrote them.
-        return System.Text.Encoding.UTF8.GetString(bytes.AsSpan(0, oldValue.start))
+        return Encoding.UTF8.GetString(bytes.AsSpan(0, oldValue.start))
             + value
-            + System.Text.Encoding.UTF8.GetString(bytes.AsSpan(oldValue.start + oldValue.count));
+            + Encoding.UTF8.GetString(bytes.AsSpan(oldValue.start + oldValue.count));
     }
 
-    private static (int start, int count, System.Text.Json.JsonValueKind kind)? FindJsonValue(byte[] bytes, string key)
+    private static (int start, int count, JsonValueKind kind)? FindJsonValue(byte[] bytes, string key)
     {
-        var reader = new System.Text.Json.Utf8JsonReader(bytes);
-        if (!reader.Read() || reader.TokenType != System.Text.Json.JsonTokenType.StartObject)
+        var reader = new Utf8JsonReader(bytes);
+        if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)
         {
-            throw new System.FormatException("Unexpected JSON settings root.");
+            throw new FormatException("Unexpected JSON settings root.");
         }
 
-        (int start, int count, System.Text.Json.JsonValueKind kind)? result = null;
-        while (reader.Read() && reader.TokenType == System.Text.Json.JsonTokenType.PropertyName)
+        (int start, int count, JsonValueKind kind)? result = null;
+        while (reader.Read() && reader.TokenType == JsonTokenType.PropertyName)
         {
             // Compared against the unescaped property name, so an escaped key in the file still
             // matches.
@@ -67,18 +70,18 @@ public static class ConfigFormats
                 // game honours.
                 if (result is not null)
                 {
-                    throw new System.FormatException($"{key} appears more than once in the file.");
+                    throw new FormatException($"{key} appears more than once in the file.");
                 }
 
                 // Only scalar settings are editable; an object, array or null under the key
                 // throws.
-                System.Text.Json.JsonValueKind kind = reader.TokenType switch
+                JsonValueKind kind = reader.TokenType switch
                 {
-                    System.Text.Json.JsonTokenType.Number => System.Text.Json.JsonValueKind.Number,
-                    System.Text.Json.JsonTokenType.String => System.Text.Json.JsonValueKind.String,
-                    System.Text.Json.JsonTokenType.True => System.Text.Json.JsonValueKind.True,
-                    System.Text.Json.JsonTokenType.False => System.Text.Json.JsonValueKind.False,
-                    _ => throw new System.FormatException($"Unexpected JSON setting type for {key}.")
+                    JsonTokenType.Number => JsonValueKind.Number,
+                    JsonTokenType.String => JsonValueKind.String,
+                    JsonTokenType.True => JsonValueKind.True,
+                    JsonTokenType.False => JsonValueKind.False,
+                    _ => throw new FormatException($"Unexpected JSON setting type for {key}.")
                 };
                 // Offsets are byte positions in the UTF-8 buffer, not char positions, so the
                 // writer splices the bytes before decoding; for a string the span includes its
@@ -93,9 +96,9 @@ public static class ConfigFormats
 
         // The loop must end on the root's closing brace with nothing after it; a truncated file or
         // trailing content throws instead of being half-read.
-        if (reader.TokenType != System.Text.Json.JsonTokenType.EndObject || reader.Read())
+        if (reader.TokenType != JsonTokenType.EndObject || reader.Read())
         {
-            throw new System.FormatException("Incomplete JSON settings.");
+            throw new FormatException("Incomplete JSON settings.");
         }
 
         return result;
@@ -106,7 +109,7 @@ public static class ConfigFormats
     // returns null when the key has no value attribute at all
     public static string? ReadXmlValue(string text, string key)
     {
-        System.Text.RegularExpressions.MatchCollection matches = XmlElement(key).Matches(text);
+        MatchCollection matches = XmlElement(key).Matches(text);
         return Single(matches, key)?.Groups["v"].Value;
     }
 
@@ -114,16 +117,16 @@ public static class ConfigFormats
     public static string WriteXmlValue(string text, string key, string value)
     {
         Guard(value);
-        System.Text.RegularExpressions.MatchCollection matches = XmlElement(key).Matches(text);
+        MatchCollection matches = XmlElement(key).Matches(text);
         // A missing element throws, so a write never adds a setting.
-        System.Text.RegularExpressions.Group group = (Single(matches, key) ?? throw Missing(key)).Groups["v"];
+        Group group = (Single(matches, key) ?? throw Missing(key)).Groups["v"];
         return text[..group.Index] + value + text[(group.Index + group.Length)..];
     }
 
     // ini-style key=value lines (CRLF tolerated)
     public static string? ReadIniValue(string text, string key)
     {
-        System.Text.RegularExpressions.MatchCollection matches = IniLine(key).Matches(text);
+        MatchCollection matches = IniLine(key).Matches(text);
         // If the same key appears more than once, accept only identical values;
         // otherwise the read is ambiguous.
         List<string> values = matches.Select(m => m.Groups["v"].Value.TrimEnd('\r')).Distinct(StringComparer.Ordinal).ToList();
@@ -131,14 +134,14 @@ public static class ConfigFormats
         {
             0 => null,
             1 => values[0],
-            _ => throw new System.FormatException($"{key} appears more than once with different values.")
+            _ => throw new FormatException($"{key} appears more than once with different values.")
         };
     }
 
     public static string WriteIniValue(string text, string key, string value)
     {
         Guard(value);
-        System.Text.RegularExpressions.MatchCollection matches = IniLine(key).Matches(text);
+        MatchCollection matches = IniLine(key).Matches(text);
         if (matches.Count == 0)
         {
             throw Missing(key);
@@ -150,9 +153,9 @@ public static class ConfigFormats
         _ = ReadIniValue(text, key);
         // Replacing from the last match backwards keeps the earlier matches' indexes valid, since
         // a replacement of a different length only shifts text after it.
-        foreach (System.Text.RegularExpressions.Match match in matches.Reverse())
+        foreach (Match match in matches.Reverse())
         {
-            System.Text.RegularExpressions.Group group = match.Groups["v"];
+            Group group = match.Groups["v"];
             // With CRLF endings the captured value ends in '\r'; stopping one short keeps the
             // carriage return, so "k=1\r\n" becomes "k=20\r\n".
             int length = group.Value.EndsWith('\r') ? group.Length - 1 : group.Length;
@@ -165,26 +168,26 @@ public static class ConfigFormats
     // Valve's KeyValues, quoted key/value pairs on one line
     public static string? ReadVdfValue(string text, string key)
     {
-        System.Text.RegularExpressions.MatchCollection matches = VdfPair(key).Matches(text);
+        MatchCollection matches = VdfPair(key).Matches(text);
         return Single(matches, key)?.Groups["v"].Value;
     }
 
     public static string WriteVdfValue(string text, string key, string value)
     {
         Guard(value);
-        System.Text.RegularExpressions.MatchCollection matches = VdfPair(key).Matches(text);
-        System.Text.RegularExpressions.Group group = (Single(matches, key) ?? throw Missing(key)).Groups["v"];
+        MatchCollection matches = VdfPair(key).Matches(text);
+        Group group = (Single(matches, key) ?? throw Missing(key)).Groups["v"];
         return text[..group.Index] + value + text[(group.Index + group.Length)..];
     }
 
     /// <summary>
     /// More than one match throws so the caller never has to guess which copy applies.
     /// </summary>
-    private static System.Text.RegularExpressions.Match? Single(System.Text.RegularExpressions.MatchCollection matches, string key) => matches.Count switch
+    private static Match? Single(MatchCollection matches, string key) => matches.Count switch
     {
         0 => null,
         1 => matches[0],
-        _ => throw new System.FormatException($"{key} appears more than once in the file.")
+        _ => throw new FormatException($"{key} appears more than once in the file.")
     };
 
     // Ellerio only ever writes token-shaped values: ASCII letters, digits, '-' or '.'.
@@ -195,33 +198,33 @@ public static class ConfigFormats
         // can break out of the captured value in any of the three formats.
         if (value.Length == 0 || value.Any(c => !(char.IsAsciiLetterOrDigit(c) || c is '-' or '.')))
         {
-            throw new System.ArgumentException($"\"{value}\" is not a value Ellerio writes.", nameof(value));
+            throw new ArgumentException($"\"{value}\" is not a value Ellerio writes.", nameof(value));
         }
     }
 
-    private static System.Collections.Generic.KeyNotFoundException Missing(string key) =>
+    private static KeyNotFoundException Missing(string key) =>
         new($"{key} is not in the file; Ellerio does not add settings a game has not written itself.");
 
     /// <summary>
     /// Matches only a self-closing element whose sole attribute is value, e.g. &lt;Key value="3"
     /// /&gt;.
     /// </summary>
-    private static System.Text.RegularExpressions.Regex XmlElement(string key) => new(
-        "<" + System.Text.RegularExpressions.Regex.Escape(key) + "\\s+value=\"(?<v>[^\"]*)\"\\s*/>",
-        System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static Regex XmlElement(string key) => new(
+        "<" + Regex.Escape(key) + "\\s+value=\"(?<v>[^\"]*)\"\\s*/>",
+        RegexOptions.CultureInvariant);
 
     // the [^\n]*$ catches a final line with no terminating newline
-    private static System.Text.RegularExpressions.Regex IniLine(string key) => new(
-        @"^[ \t]*" + System.Text.RegularExpressions.Regex.Escape(key) + @"[ \t]*=(?<v>[^\n]*)$",
-        System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static Regex IniLine(string key) => new(
+        @"^[ \t]*" + Regex.Escape(key) + @"[ \t]*=(?<v>[^\n]*)$",
+        RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Key matching ignores case here only, unlike the XML and ini patterns; the value cannot span
     /// a line or hold a quote.
     /// </summary>
-    private static System.Text.RegularExpressions.Regex VdfPair(string key) => new(
-        "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"[ \\t]+\"(?<v>[^\"\\r\\n]*)\"",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    private static Regex VdfPair(string key) => new(
+        "\"" + Regex.Escape(key) + "\"[ \\t]+\"(?<v>[^\"\\r\\n]*)\"",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 }
 
 public sealed record Installation(string Folder, string Executable, string Source, string? LauncherId = null);

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -119,7 +120,7 @@ public sealed record GraphicsResult(int Changed, int Conflicts, int Matched);
 /// </summary>
 public sealed class GraphicsEngine(JournalStore store)
 {
-    private sealed record FileContents(string Text, byte[] Bytes, System.Text.Encoding Encoding, int BomLength);
+    private sealed record FileContents(string Text, byte[] Bytes, Encoding Encoding, int BomLength);
 
     /// <summary>
     /// Applies preset, journaling the originals before writing.
@@ -404,11 +405,11 @@ public sealed class GraphicsEngine(JournalStore store)
         // This captures the [ScalabilityGroups] header line and every following line up to the
         // next line starting with '['. The match is case-insensitive and times out after one
         // second.
-        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(
+        Match match = Regex.Match(
             text,
             @"^\[ScalabilityGroups\][ \t]*\r?\n(?:(?!^\[)[^\n]*\n?)*",
-            System.Text.RegularExpressions.RegexOptions.Multiline |
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase,
+            RegexOptions.Multiline |
+                RegexOptions.IgnoreCase,
             TimeSpan.FromSeconds(1));
 
         if (!match.Success)
@@ -434,7 +435,7 @@ public sealed class GraphicsEngine(JournalStore store)
         // FF FE selects UTF-16 little endian and FE FF big endian. Anything else is read as UTF-8,
         // and its BOM flag is set only if EF BB BF is present. Invalid bytes throw rather than
         // being silently replaced.
-        System.Text.Encoding encoding = bytes.AsSpan().StartsWith<byte>([0xFF, 0xFE]) ? new UnicodeEncoding(false, true, true) :
+        Encoding encoding = bytes.AsSpan().StartsWith<byte>([0xFF, 0xFE]) ? new UnicodeEncoding(false, true, true) :
             bytes.AsSpan().StartsWith<byte>([0xFE, 0xFF]) ? new UnicodeEncoding(true, true, true) :
             new UTF8Encoding(bytes.AsSpan().StartsWith<byte>([0xEF, 0xBB, 0xBF]), true);
         // The BOM length comes from the chosen encoding's preamble. For UTF-8 without a BOM it is
